@@ -1024,6 +1024,41 @@ namespace PGPWrapper
 
 
 
+        // Master key (sign and certify, with the identity) and one encryption subkey, secret keys protected with the passphrase
+        private static PgpKeyRingGenerator generateKeyRingGenerator(string identity, string password)
+        {
+            KeyRingParams keyRingParams = new KeyRingParams();
+            keyRingParams.Identity = identity;
+            keyRingParams.Password = password;
+            keyRingParams.PrivateKeyEncryptionAlgorithm = SymmetricKeyAlgorithmTag.Aes256;
+            keyRingParams.SymmetricAlgorithms = new SymmetricKeyAlgorithmTag[] { SymmetricKeyAlgorithmTag.Aes256, SymmetricKeyAlgorithmTag.Aes192, SymmetricKeyAlgorithmTag.Aes128 };
+            keyRingParams.HashAlgorithms = new HashAlgorithmTag[] { HashAlgorithmTag.Sha256, HashAlgorithmTag.Sha384, HashAlgorithmTag.Sha512, HashAlgorithmTag.Sha1 };
+
+            IAsymmetricCipherKeyPairGenerator generator = GeneratorUtilities.GetKeyPairGenerator("RSA");
+            generator.Init(keyRingParams.RsaParams);
+
+            // RSA sign-only master, so that the IsEncryptionKey lookups in Encrypt pick the encryption subkey
+            PgpKeyPair masterKeyPair = new PgpKeyPair(PublicKeyAlgorithmTag.RsaSign, generator.GenerateKeyPair(), DateTime.UtcNow);
+            PgpKeyPair encKeyPair = new PgpKeyPair(PublicKeyAlgorithmTag.RsaGeneral, generator.GenerateKeyPair(), DateTime.UtcNow);
+
+            PgpKeyRingGenerator keyRingGenerator = new PgpKeyRingGenerator(PgpSignature.PositiveCertification, masterKeyPair, keyRingParams.Identity,
+                keyRingParams.PrivateKeyEncryptionAlgorithm.Value, keyRingParams.GetPassword(), true,
+                generateSubpackets(keyRingParams, PgpKeyFlags.CanSign | PgpKeyFlags.CanCertify), null, new SecureRandom());
+            keyRingGenerator.AddSubKey(encKeyPair, generateSubpackets(keyRingParams, PgpKeyFlags.CanEncryptCommunications | PgpKeyFlags.CanEncryptStorage), null);
+
+            return keyRingGenerator;
+        }
+
+        // Hashed subpackets of a self-signature: key flags and the preferred algorithms
+        private static PgpSignatureSubpacketVector generateSubpackets(KeyRingParams keyRingParams, int keyFlags)
+        {
+            PgpSignatureSubpacketGenerator subpacketGenerator = new PgpSignatureSubpacketGenerator();
+            subpacketGenerator.SetKeyFlags(false, keyFlags);
+            subpacketGenerator.SetPreferredSymmetricAlgorithms(false, keyRingParams.SymmetricAlgorithms.Select(a => (int)a).ToArray());
+            subpacketGenerator.SetPreferredHashAlgorithms(false, keyRingParams.HashAlgorithms.Select(a => (int)a).ToArray());
+            return subpacketGenerator.Generate();
+        }
+
         // https://stackoverflow.com/questions/28307143/generating-rsa-key-with-bouncycastle
         private class KeyRingParams
         {
