@@ -21,9 +21,9 @@ namespace PGPWrapper
         {
             try
             {
-                using (Stream publicOut = new FileInfo(publicKeyOutputPath).OpenWrite())
+                using (Stream publicOut = new FileInfo(publicKeyOutputPath).Create())
                 {
-                    using (Stream privateOut = new FileInfo(privateKeyOutputPath).OpenWrite())
+                    using (Stream privateOut = new FileInfo(privateKeyOutputPath).Create())
                     {
                         GenerateKeys(passPhrase, identity, publicOut, privateOut, armor_base64_PEM_file);
                     }
