@@ -196,7 +196,10 @@ namespace PGPWrapper
                             break;
                     }
 
-                    
+                    if (pgpPubKey == null)
+                    {
+                        throw new Exception(Properties.Resources.NoPublicKeyFound);
+                    }
                     using (Stream privateKeyRingBundleStream = PgpUtilities.GetDecoderStream(keyInPrivate))
                     {
                         PgpSecretKeyRingBundle pgpSec = new PgpSecretKeyRingBundle(privateKeyRingBundleStream);
@@ -295,10 +298,7 @@ namespace PGPWrapper
                 }
                 
                 PgpObjectFactory pgpFact = null;
-                using (Stream clear = encryptedData.GetDataStream(privateKey))
-                {
-                    pgpFact = new PgpObjectFactory(clear);
-                }                
+                pgpFact = new PgpObjectFactory(encryptedData.GetDataStream(privateKey));
                 PgpObject message = pgpFact.NextPgpObject();
 
 
@@ -307,10 +307,7 @@ namespace PGPWrapper
                 {                    
                     PgpCompressedData cData = (PgpCompressedData)message;
                     PgpObjectFactory pgpF1 = null;
-                    using (Stream compressedStream = cData.GetDataStream())
-                    {
-                        pgpF1 = new PgpObjectFactory(compressedStream);
-                    }
+                    pgpF1 = new PgpObjectFactory(cData.GetDataStream());
 
                     message = pgpF1.NextPgpObject();
                     if (message is PgpOnePassSignatureList)
@@ -983,7 +980,7 @@ namespace PGPWrapper
 
         private static PgpSignatureGenerator InitSignatureGenerator(Stream compressedOut, PgpPublicKey publicKey, PgpPrivateKey privateKey, PgpSecretKey secretKey)
         {
-            PgpSignatureGenerator signatureGenerator = new PgpSignatureGenerator(publicKey.Algorithm, HashAlgorithmTag.Sha1);
+            PgpSignatureGenerator signatureGenerator = new PgpSignatureGenerator(secretKey.PublicKey.Algorithm, HashAlgorithmTag.Sha256);
             signatureGenerator.InitSign(PgpSignature.BinaryDocument, privateKey);
 
 

@@ -86,6 +86,27 @@ public class PGPWrapperTests : IClassFixture<KeyPairs>
         Wrapper.EncryptWithSignature(KeyPairs.PassA, k.Path("b.pub"), k.Path("a.sec"), k.Path("plain.txt"), k.Path("signed.pgp"));
 
         Assert.Equal(File.ReadAllText(k.Path("plain.txt")), Decrypted("signed.pgp", KeyPairs.PassB, "b.sec"));
+
+        // The signature verifies with A's signing key, names that key's algorithm and is not made with SHA-1.
+        using (Stream input = PgpUtilities.GetDecoderStream(File.OpenRead(k.Path("signed.pgp"))))
+        using (Stream secret = PgpUtilities.GetDecoderStream(File.OpenRead(k.Path("b.sec"))))
+        using (Stream signerKeys = File.OpenRead(k.Path("a.pub")))
+        {
+            var data = ((PgpEncryptedDataList)new PgpObjectFactory(input).NextPgpObject()).GetEncryptedDataObjects().Cast<PgpPublicKeyEncryptedData>().Single();
+            var key = new PgpSecretKeyRingBundle(secret).GetSecretKey(data.KeyId).ExtractPrivateKey(KeyPairs.PassB.ToCharArray());
+            var compressed = (PgpCompressedData)new PgpObjectFactory(data.GetDataStream(key)).NextPgpObject();
+            var objects = new PgpObjectFactory(compressed.GetDataStream());
+            var onePass = ((PgpOnePassSignatureList)objects.NextPgpObject())[0];
+            var signer = new PgpPublicKeyRingBundle(signerKeys).GetPublicKey(onePass.KeyId);
+            onePass.InitVerify(signer);
+            byte[] literal = Org.BouncyCastle.Utilities.IO.Streams.ReadAll(((PgpLiteralData)objects.NextPgpObject()).GetInputStream());
+            onePass.Update(literal);
+            var signature = ((PgpSignatureList)objects.NextPgpObject())[0];
+
+            Assert.True(onePass.Verify(signature));
+            Assert.Equal(signer.Algorithm, signature.KeyAlgorithm);
+            Assert.Equal(Org.BouncyCastle.Bcpg.HashAlgorithmTag.Sha256, signature.HashAlgorithm);
+        }
     }
 
     [Fact]
