@@ -297,8 +297,7 @@ namespace PGPWrapper
                     throw new ArgumentException(Properties.Resources.SecretKeyForMessageNotFound);
                 }
                 
-                PgpObjectFactory pgpFact = null;
-                pgpFact = new PgpObjectFactory(encryptedData.GetDataStream(privateKey));
+                PgpObjectFactory pgpFact = new PgpObjectFactory(encryptedData.GetDataStream(privateKey));
                 PgpObject message = pgpFact.NextPgpObject();
 
 
@@ -306,15 +305,13 @@ namespace PGPWrapper
                 if (message is PgpCompressedData)
                 {                    
                     PgpCompressedData cData = (PgpCompressedData)message;
-                    PgpObjectFactory pgpF1 = null;
-                    pgpF1 = new PgpObjectFactory(cData.GetDataStream());
+                    PgpObjectFactory pgpF1 = new PgpObjectFactory(cData.GetDataStream());
 
                     message = pgpF1.NextPgpObject();
                     if (message is PgpOnePassSignatureList)
                     {
                         message = pgpF1.NextPgpObject();
-                        PgpLiteralData Ld = null;
-                        Ld = (PgpLiteralData)message;
+                        PgpLiteralData Ld = (PgpLiteralData)message;
                         using (Stream fout = File.Create(outputFile))
                         {
                             Streams.PipeAll(Ld.GetInputStream(), fout);
@@ -322,8 +319,7 @@ namespace PGPWrapper
                     }
                     else
                     {
-                        PgpLiteralData Ld = null;
-                        Ld = (PgpLiteralData)message;
+                        PgpLiteralData Ld = (PgpLiteralData)message;
                         using (Stream fout = File.Create(outputFile))
                         {
                             Streams.PipeAll(Ld.GetInputStream(), fout);
@@ -334,7 +330,6 @@ namespace PGPWrapper
                 else if (message is PgpLiteralData)
                 {                    
                     PgpLiteralData ld = (PgpLiteralData)message;
-                    string outFileName = ld.FileName;
                     using (Stream fOut = File.Create(outputFile))
                     {
                         Streams.PipeAll(ld.GetInputStream(), fOut);
