@@ -428,7 +428,7 @@ namespace PGPWrapper
         {
             try
             {
-                List<IDandIdentity> idAndIdentidies = new List<IDandIdentity>();
+                List<IDandIdentity> idsAndIdentities = new List<IDandIdentity>();
                 PgpPublicKeyRingBundle bundle = new PgpPublicKeyRingBundle(PgpUtilities.GetDecoderStream(keyPathStream));
                 foreach (object keyObj in bundle.GetKeyRings())
                 {
@@ -441,21 +441,21 @@ namespace PGPWrapper
                             {
                                 if (key.IsMasterKey == true)
                                 {
-                                    foreach (var masterKey in key.GetUserIds())
+                                    foreach (var userId in key.GetUserIds())
                                     {
-                                        identity = masterKey.ToString();
+                                        identity = userId.ToString();
                                         break;
                                     }
                                 }
                                 else
                                 {
-                                    idAndIdentidies.Add(new IDandIdentity(key.KeyId.ToString("X"), identity));
+                                    idsAndIdentities.Add(new IDandIdentity(key.KeyId.ToString("X"), identity));
                                 }
                             }
                         }
                     }
                 }
-                return idAndIdentidies;
+                return idsAndIdentities;
             }
             catch (Exception exc)
             {
@@ -582,7 +582,7 @@ namespace PGPWrapper
         {
             try
             {
-                List<IDandIdentity> idAndIentities = new List<IDandIdentity>();
+                List<IDandIdentity> idsAndIdentities = new List<IDandIdentity>();
                 PgpSecretKeyRingBundle bundle = new PgpSecretKeyRingBundle(PgpUtilities.GetDecoderStream(keyPathStream));
                 foreach (object keyObj in bundle.GetKeyRings())
                 {
@@ -595,21 +595,21 @@ namespace PGPWrapper
                             {
                                 if (key.IsMasterKey == true)
                                 {
-                                    foreach (var masterKey in key.UserIds)
+                                    foreach (var userId in key.UserIds)
                                     {
-                                        identity = masterKey.ToString();
+                                        identity = userId.ToString();
                                         break;
                                     }
                                 }
                                 else
                                 {
-                                    idAndIentities.Add(new IDandIdentity(key.KeyId.ToString("X"), identity));
+                                    idsAndIdentities.Add(new IDandIdentity(key.KeyId.ToString("X"), identity));
                                 }
                             }
                         }
                     }
                 }
-                return idAndIentities;
+                return idsAndIdentities;
             }
             catch (Exception exc)
             {
