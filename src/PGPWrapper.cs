@@ -223,7 +223,7 @@ namespace PGPWrapper
                             {
                                 using (Stream compressedOut = new PgpCompressedDataGenerator(CompressionAlgorithmTag.Zip).Open(encryptedOut))
                                 {
-                                    var signatureGenerator = InitSignatureGenerator(compressedOut, pgpPubKey, privateKey, pgpSecKey);
+                                    var signatureGenerator = InitSignatureGenerator(compressedOut, privateKey, pgpSecKey);
 
                                     using (Stream literalOut = new PgpLiteralDataGenerator().Open(compressedOut, PgpLiteralData.Binary, unencryptedFileInfo))
                                     {
@@ -973,7 +973,7 @@ namespace PGPWrapper
             signatureGenerator.Generate().Encode(compressedOut);
         }
 
-        private static PgpSignatureGenerator InitSignatureGenerator(Stream compressedOut, PgpPublicKey publicKey, PgpPrivateKey privateKey, PgpSecretKey secretKey)
+        private static PgpSignatureGenerator InitSignatureGenerator(Stream compressedOut, PgpPrivateKey privateKey, PgpSecretKey secretKey)
         {
             PgpSignatureGenerator signatureGenerator = new PgpSignatureGenerator(secretKey.PublicKey.Algorithm, HashAlgorithmTag.Sha256);
             signatureGenerator.InitSign(PgpSignature.BinaryDocument, privateKey);
